@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using SolmeRen.Core;
+using DevExpress.Xpf.Core;
+using DevExpress.Mvvm;
+using SolmeRen.BCL;
+
+namespace SolmeRen.Views
+{
+    /// <summary>
+    /// OCRRegisterView.xaml 的交互逻辑
+    /// </summary>
+    public partial class OCRRegisterView : UserControl
+    {
+        /// <summary>
+        /// No behaviour is added in code-behind beyond loading the XAML markup.
+        /// </summary>
+        public OCRRegisterView()
+        {
+            InitializeComponent();
+        }
+
+       
+    }
+}
