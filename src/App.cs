@@ -31,7 +31,7 @@ namespace SolmeRen
 			Task.Factory.StartNew(() =>
 			{
 				var key = new BnConfig().GetAsposeLicense();
-				var license = new BnHelper().Decrypt3DES(key, "");
+				var license = new BnHelper().d3(key);
 
 				using (var stream = new MemoryStream())
 				{

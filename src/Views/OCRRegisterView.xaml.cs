@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using SolmeRen.Core;
-using DevExpress.Xpf.Core;
 using DevExpress.Mvvm;
 using SolmeRen.BCL;
 

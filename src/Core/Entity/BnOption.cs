@@ -1,5 +1,3 @@
-using SolmeRen.Core.Interface;
-
 namespace SolmeRen.Core.Entity
 {
     /// <summary>
