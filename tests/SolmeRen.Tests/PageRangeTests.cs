@@ -7,11 +7,18 @@ namespace SolmeRen.Tests
     /// <summary>
     /// The page-range rules that every converter rests on.
     /// </summary>
-    public class PageRangeTests : ProcessUpdater
+    public class PageRangeTests
     {
-        private List<int> Selected(string range, int count, bool isUser = true)
+        private sealed class Pages : ProcessUpdater
         {
-            return GetSelectedPageNumbers(range, count, isUser);
+            public List<int> Selected(string range, int count, bool isUser) => GetSelectedPageNumbers(range, count, isUser);
+
+            public List<int> UnSelected(string range, int count, bool isUser) => GetUnSelectedPageNumbers(range, count, isUser);
+        }
+
+        private static List<int> Selected(string range, int count, bool isUser = true)
+        {
+            return new Pages().Selected(range, count, isUser);
         }
 
         [Fact]
@@ -36,8 +43,8 @@ namespace SolmeRen.Tests
             var free = new BnConfig().GetFreePages();
             Assert.Equal(free, Selected("", free + 3, false).Count);
             Assert.Equal(new[] { 2, 3 }, Selected("2-3", free + 3, false));
-            Assert.Equal(new[] { free + 1, free + 2, free + 3 }, GetUnSelectedPageNumbers("", free + 3, false));
-            Assert.Equal(new[] { 1, 4 }, GetUnSelectedPageNumbers("2-3", 4, true));
+            Assert.Equal(new[] { free + 1, free + 2, free + 3 }, new Pages().UnSelected("", free + 3, false));
+            Assert.Equal(new[] { 1, 4 }, new Pages().UnSelected("2-3", 4, true));
         }
     }
 }

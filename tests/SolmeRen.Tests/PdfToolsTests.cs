@@ -166,7 +166,8 @@ namespace SolmeRen.Tests
         [Fact]
         public void FileFactsOfAPdfAndOfAMissingFile()
         {
-            var pdf = Pdf(Path.Combine(_dir, "in.pdf"), null, "one", "two");
+            var text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "line" + i));
+            var pdf = Pdf(Path.Combine(_dir, "in.pdf"), null, text, text);
             bool scanned;
             Assert.Equal("2", AsposeFile.GetPageCount(pdf, out scanned));
             Assert.False(scanned);

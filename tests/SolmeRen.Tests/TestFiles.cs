@@ -27,7 +27,7 @@ namespace SolmeRen.Tests
         }
 
         /// <summary>
-        /// A PDF with one page a text, optionally opened only with a user password.
+        /// A PDF with one page a text (its lines drawn apart), optionally opened only with a user password.
         /// </summary>
         public static string Pdf(string path, string userPassword, params string[] pageTexts)
         {
@@ -38,7 +38,11 @@ namespace SolmeRen.Tests
                 {
                     using (var gfx = XGraphics.FromPdfPage(doc.AddPage()))
                     {
-                        gfx.DrawString(text, new XFont("Arial", 20), XBrushes.Black, new XPoint(60, 100));
+                        var lines = text.Split('\n');
+                        for (var i = 0; i < lines.Length; i++)
+                        {
+                            gfx.DrawString(lines[i], new XFont("Arial", 20), XBrushes.Black, new XPoint(60, 100 + 4 * i));
+                        }
                     }
                 }
                 if (userPassword != null)
@@ -90,7 +94,7 @@ namespace SolmeRen.Tests
         {
             using (var pdf = UglyToad.PdfPig.PdfDocument.Open(path))
             {
-                return pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))).ToList();
+                return pdf.GetPages().Select(p => p.Text).ToList();
             }
         }
 

@@ -138,7 +138,7 @@ namespace SolmeRen.Core.Tools
 				foreach (XmlNode node in nodes)
 				{
 					var item = new OPF_Item();
-					item.href = getNodeValue(node, "href");
+					item.href = Path.Combine(Path.GetDirectoryName(opff), getNodeValue(node, "href"));
 					item.id = getNodeValue(node, "id");
 					item.mediaType = getNodeValue(node, "media-type");
 					o.Items.Add(item);

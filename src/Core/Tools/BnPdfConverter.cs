@@ -40,9 +40,9 @@ namespace SolmeRen.Core.Tools
             var slidecount = pptFile.Slides.Count;
             if (slidecount == 0) return;
             var _pageRanges = new List<int>();
-            // Selected pages are only computed when PageRange is empty; with a non-empty range the
+            // Selected pages are only computed when PageRange is given; with an empty range the
             // list stays empty and every slide is converted.
-            if (string.IsNullOrEmpty(option.PageRange))
+            if (!string.IsNullOrEmpty(option.PageRange))
             {
                 _pageRanges = GetSelectedPageNumbers(option.PageRange, slidecount, option.IsUser);
             }
