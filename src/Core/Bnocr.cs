@@ -19,6 +19,7 @@ namespace SolmeRen.Core
     /// </summary>
     class Bnocr : SolmeRen.Core.Tools.SolmeRen
     {
+        internal static string OcrServiceUrl = System.Configuration.ConfigurationManager.AppSettings["ocrServiceUrl"] ?? "https://www.ocrwebservice.com/restservices/processDocument";
         private string ocrPdfUrl = "";
         private int waitInterval = 5;
         private int maxRetry = 120;
@@ -274,7 +275,7 @@ namespace SolmeRen.Core
         {
             // The options arrive as "key=value;key=value", possibly followed by "&pagerange=...".
             // Replacing ';' turns all of them into query parameters.
-            string url = "https://www.ocrwebservice.com/restservices/processDocument?" + option.Replace(";", "&");
+            string url = OcrServiceUrl + "?" + option.Replace(";", "&");
             byte[] bs;
             using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {

@@ -1,36 +1,14 @@
-using System;
-using SolmeRen.Core.Entity;
-
 namespace SolmeRen.Core.Tools
 {
     /// <summary>
-    /// Saves the PDF again with its resources optimized.
+    /// Saves the PDF again with its resources optimized; it opens and saves as DecryptConvert
+    /// does.
     /// </summary>
-    class ComopressConvert : SolmeRen
+    class ComopressConvert : DecryptConvert
     {
-        public override void Convert(ConvertOption o)
+        protected override void Process(Aspose.Pdf.Document document)
         {
-            try
-            {
-                OnProcessUpdatedEvent(20, null);
-                using (var document = new Aspose.Pdf.Document(o.InputFile, o.FilePwd ?? ""))
-                {
-                    document.OptimizeResources();
-                    if (!o.IsUser && !o.NoWM)
-                    {
-                        PdfWatermark.WatermarkTxt(document, bnWaterMark.TrialText, o.OutPath, TempFolder);
-                    }
-                    else
-                    {
-                        document.Save(o.OutPath);
-                    }
-                }
-                OnProcessUpdatedEvent(100, null);
-            }
-            catch (Exception ex)
-            {
-                OnProcessUpdatedEvent(-1, ex);
-            }
+            document.OptimizeResources();
         }
     }
 }

@@ -15,7 +15,7 @@ namespace SolmeRen.Core.Tools
                 OnProcessUpdatedEvent(20, null);
                 using (var document = new Aspose.Pdf.Document(o.InputFile, o.FilePwd ?? ""))
                 {
-                    document.Decrypt();
+                    Process(document);
                     if (!o.IsUser && !o.NoWM)
                     {
                         PdfWatermark.WatermarkTxt(document, bnWaterMark.TrialText, o.OutPath, TempFolder);
@@ -31,6 +31,11 @@ namespace SolmeRen.Core.Tools
             {
                 OnProcessUpdatedEvent(-1, ex);
             }
+        }
+
+        protected virtual void Process(Aspose.Pdf.Document document)
+        {
+            document.Decrypt();
         }
     }
 }
