@@ -139,13 +139,23 @@ namespace SolmeRen.Tests
         }
 
         [Fact]
-        public void TrialSplitGivesTheFreePagesWithTheWatermarkUnlessTheFlagSaysOtherwise()
+        public void TrialSplitAndMergeFollowTheWatermarkFlag()
         {
             var pdf = Pdf(Path.Combine(_dir, "in.pdf"), null, "p1", "p2", "p3", "p4", "p5", "p6", "p7", "p8");
             var output = Path.Combine(_dir, "trial.pdf");
             Assert.Equal(100, Convert(Option(pdf, output, "3-01", isUser: false)).Last());
             var pages = PageTexts(output);
             Assert.Equal(new BnConfig().GetFreePages(), pages.Count);
+            Assert.All(pages, text => Assert.Contains("Trail Version", text));
+
+            var merge = new MergeOptions
+            {
+                OutPath = Path.Combine(_dir, "merged.pdf"),
+                InputFiles = new List<MergeFile> { new MergeFile { Input = pdf }, new MergeFile { Input = pdf } }
+            };
+            new BnPdfUtils().Merge(merge);
+            pages = PageTexts(merge.OutPath);
+            Assert.Equal(2 * new BnConfig().GetFreePages(), pages.Count);
             Assert.All(pages, text => Assert.Contains("Trail Version", text));
 
             BnConfig._noWMFlag = true;
@@ -156,6 +166,8 @@ namespace SolmeRen.Tests
                 pages = PageTexts(output);
                 Assert.Equal(new BnConfig().GetFreePages(), pages.Count);
                 Assert.DoesNotContain(pages, text => text.Contains("Trail Version"));
+                new BnPdfUtils().Merge(merge);
+                Assert.Equal(new BnConfig().GetFreePages(), PageTexts(merge.OutPath).Count);
             }
             finally
             {

@@ -9,13 +9,14 @@ namespace SolmeRen.Core.Tools
     internal static class PdfWatermark
     {
         /// <summary>
-        /// Stamps the text on every page and saves the document to outPath. With freePagesOnly, the
-        /// pages after BnConfig.GetFreePages() are dropped first, as a trial user gets only those.
+        /// Stamps the text on every page and saves the document to outPath. A trial user gets only
+        /// the first BnConfig.GetFreePages() pages, unless keepAllPages says that the caller has
+        /// chosen the pages already (merge, or a conversion that selected its own pages).
         /// </summary>
-        public static void WatermarkTxt(Document doc, string text, string outPath, string tempFolder, bool freePagesOnly = false)
+        public static void WatermarkTxt(Document doc, string text, string outPath, string tempFolder, bool keepAllPages = false)
         {
             var freePages = new BnConfig().GetFreePages();
-            if (freePagesOnly && doc.Pages.Count > freePages)
+            if (!keepAllPages && doc.Pages.Count > freePages)
             {
                 doc.Pages.Delete(Enumerable.Range(freePages + 1, doc.Pages.Count - freePages).ToArray());
             }
