@@ -24,9 +24,12 @@ namespace Aspose.Pdf.Devices
 
     public abstract class ImageDevice
     {
-        protected ImageDevice(Resolution resolution)
+        private readonly ImageFormat _format;
+
+        protected ImageDevice(Resolution resolution, ImageFormat format = null)
         {
             Resolution = resolution;
+            _format = format;
         }
 
         public Resolution Resolution { get; }
@@ -36,7 +39,10 @@ namespace Aspose.Pdf.Devices
             using (var bmp = Render(page)) Save(bmp, outPath);
         }
 
-        internal abstract void Save(Bitmap bmp, string outPath);
+        internal virtual void Save(Bitmap bmp, string outPath)
+        {
+            bmp.Save(outPath, _format);
+        }
 
         internal Bitmap Render(Page page)
         {
@@ -88,42 +94,22 @@ namespace Aspose.Pdf.Devices
 
     public class PngDevice : ImageDevice
     {
-        public PngDevice(Resolution resolution) : base(resolution) { }
-
-        internal override void Save(Bitmap bmp, string outPath)
-        {
-            bmp.Save(outPath, ImageFormat.Png);
-        }
+        public PngDevice(Resolution resolution) : base(resolution, ImageFormat.Png) { }
     }
 
     public class JpegDevice : ImageDevice
     {
-        public JpegDevice(Resolution resolution) : base(resolution) { }
-
-        internal override void Save(Bitmap bmp, string outPath)
-        {
-            bmp.Save(outPath, ImageFormat.Jpeg);
-        }
+        public JpegDevice(Resolution resolution) : base(resolution, ImageFormat.Jpeg) { }
     }
 
     public class BmpDevice : ImageDevice
     {
-        public BmpDevice(Resolution resolution) : base(resolution) { }
-
-        internal override void Save(Bitmap bmp, string outPath)
-        {
-            bmp.Save(outPath, ImageFormat.Bmp);
-        }
+        public BmpDevice(Resolution resolution) : base(resolution, ImageFormat.Bmp) { }
     }
 
     public class GifDevice : ImageDevice
     {
-        public GifDevice(Resolution resolution) : base(resolution) { }
-
-        internal override void Save(Bitmap bmp, string outPath)
-        {
-            bmp.Save(outPath, ImageFormat.Gif);
-        }
+        public GifDevice(Resolution resolution) : base(resolution, ImageFormat.Gif) { }
     }
 
     public class EmfDevice : ImageDevice
