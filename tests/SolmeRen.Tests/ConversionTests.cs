@@ -220,6 +220,14 @@ namespace SolmeRen.Tests
             Assert.Equal(free, Directory.GetFiles(_dir, "trial*.png").Length);
             Assert.Equal(100, Convert(Option(pdf, Path.Combine(_dir, "user.png"))).Last());
             Assert.NotEqual(File.ReadAllBytes(Path.Combine(_dir, "user_1.png")), File.ReadAllBytes(Path.Combine(_dir, "trial_1.png")));
+
+            var slides = Enumerable.Range(1, free + 1).Select(i => "Part" + i).ToArray();
+            foreach (var input in new[] { Pptx(Path.Combine(_dir, "parts.pptx"), slides), Xlsx(Path.Combine(_dir, "parts.xlsx"), slides) })
+            {
+                var output = Path.ChangeExtension(input, ".pdf");
+                Assert.Equal(100, Convert(Option(input, output, isUser: false)).Last());
+                Assert.Equal(free, PageTexts(output).Count);
+            }
         }
     }
 }

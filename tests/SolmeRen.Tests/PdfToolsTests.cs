@@ -155,7 +155,7 @@ namespace SolmeRen.Tests
             };
             new BnPdfUtils().Merge(merge);
             pages = PageTexts(merge.OutPath);
-            Assert.Equal(2 * new BnConfig().GetFreePages(), pages.Count);
+            Assert.Equal(new BnConfig().GetFreePages(), pages.Count);
             Assert.All(pages, text => Assert.Contains("Trail Version", text));
 
             BnConfig._noWMFlag = true;

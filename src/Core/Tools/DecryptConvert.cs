@@ -18,7 +18,7 @@ namespace SolmeRen.Core.Tools
                     Process(document);
                     if (!o.IsUser && !o.NoWM)
                     {
-                        PdfWatermark.WatermarkTxt(document, bnWaterMark.TrialText, o.OutPath, TempFolder);
+                        PdfWatermark.WatermarkTxt(document, bnWaterMark.TrialText, o.OutPath, TempFolder, true);
                     }
                     else
                     {

@@ -9,14 +9,14 @@ namespace SolmeRen.Core.Tools
     internal static class PdfWatermark
     {
         /// <summary>
-        /// Stamps the text on every page and saves the document to outPath. A trial user gets only
-        /// the first BnConfig.GetFreePages() pages, unless keepAllPages says that the caller has
-        /// chosen the pages already (merge, or a conversion that selected its own pages).
+        /// Stamps the text on every page and saves the document to outPath. With freePagesOnly,
+        /// only the first BnConfig.GetFreePages() pages are kept; otherwise the caller has chosen
+        /// the pages already.
         /// </summary>
-        public static void WatermarkTxt(Document doc, string text, string outPath, string tempFolder, bool keepAllPages = false)
+        public static void WatermarkTxt(Document doc, string text, string outPath, string tempFolder, bool freePagesOnly = false)
         {
             var freePages = new BnConfig().GetFreePages();
-            if (!keepAllPages && doc.Pages.Count > freePages)
+            if (freePagesOnly && doc.Pages.Count > freePages)
             {
                 doc.Pages.Delete(Enumerable.Range(freePages + 1, doc.Pages.Count - freePages).ToArray());
             }
