@@ -170,6 +170,10 @@ namespace SolmeRen.Tests
             var docx = Path.Combine(_dir, "p.docx");
             Assert.Equal(100, Convert(Option(Pptx(Path.Combine(_dir, "in.pptx"), "Slide text"), docx)).Last());
             Assert.Contains("Slide text", DocxText(docx));
+
+            var pptx = Path.Combine(_dir, "trial.pptx");
+            Assert.Equal(100, Convert(Option(Docx(Path.Combine(_dir, "trial.docx"), "Trial text"), pptx, isUser: false)).Last());
+            Assert.Contains("Trial text", AllText(pptx));
         }
 
         [Fact]

@@ -14,6 +14,7 @@ namespace SolmeRen.Core.Tools
         protected void ConvertByPdf(ConvertOption option)
         {
             var tmpPdf = Path.Combine(TempFolder, string.Format("temp{0:N}_.pdf", Guid.NewGuid()));
+            var input = option.InputFile;
             try
             {
                 using (var toPdf = new BnPdfConverter())
@@ -35,11 +36,14 @@ namespace SolmeRen.Core.Tools
                 AddStep(10);
                 using (var pdf = new Aspose.Pdf.Document(tmpPdf))
                 {
+                    // The subclass sees the PDF as the input, as when a PDF is given.
+                    option.InputFile = tmpPdf;
                     ConvertFromPdf(pdf, option);
                 }
             }
             finally
             {
+                option.InputFile = input;
                 CleanUp(tmpPdf);
             }
         }
