@@ -19,6 +19,9 @@ namespace SolmeRen.ViewModel
     {
         public string Name { get; set; }
         public string Action { get; set; }
+        /// <summary>
+        /// The extension of the file written; PDF to images asks for ".png" and writes its format.
+        /// </summary>
         public string Ext { get; set; }
         public int Mode { get; set; }
         public int ImageMode { get; set; }
@@ -38,33 +41,33 @@ namespace SolmeRen.ViewModel
             Files = new ObservableCollection<InputModel>();
             Targets = new List<ConvertTarget>
             {
-                T("PDF to Word", "1-01", ".docx"),
-                T("PDF to Excel", "1-02", ".xlsx"),
-                T("PDF to PowerPoint", "1-03", ".pptx"),
-                T("PDF to PNG", "1-04", ".png", image: EnumImageMode.PNG),
-                T("PDF to JPEG", "1-04", ".png", image: EnumImageMode.JPEG),
-                T("PDF to TIFF", "1-04", ".png", image: EnumImageMode.TIFF),
-                T("PDF to GIF", "1-04", ".png", image: EnumImageMode.GIF),
-                T("PDF to BMP", "1-04", ".png", image: EnumImageMode.BMP),
-                T("PDF to EMF", "1-04", ".png", image: EnumImageMode.EMF),
-                T("PDF to Text", "1-05", ".txt"),
-                T("PDF to HTML", "1-06", ".html"),
-                T("PDF to EPUB", "1-07", ".epub"),
-                T("OCR to Word", "1-01", ".docx", 2),
-                T("OCR to Excel", "1-02", ".xlsx", 2),
-                T("Word, Excel, PowerPoint, DWG, EPUB to PDF", "2-01", ".pdf"),
-                T("Split / extract pages", "3-01", ".pdf"),
-                T("Decrypt (password in page range)", "3-02", ".pdf"),
-                T("Compress", "3-03", ".pdf"),
-                T("Extract images", "3-05", ".png"),
-                T("Rotate 90", "3-06", ".pdf"),
-                T("Rotate 180", "3-06", ".pdf", rotate: 1),
-                T("Rotate 270", "3-06", ".pdf", rotate: 2),
+                Target("PDF to Word", "1-01", ".docx"),
+                Target("PDF to Excel", "1-02", ".xlsx"),
+                Target("PDF to PowerPoint", "1-03", ".pptx"),
+                Target("PDF to PNG", "1-04", ".png", image: EnumImageMode.PNG),
+                Target("PDF to JPEG", "1-04", ".jpeg", image: EnumImageMode.JPEG),
+                Target("PDF to TIFF", "1-04", ".tif", image: EnumImageMode.TIFF),
+                Target("PDF to GIF", "1-04", ".gif", image: EnumImageMode.GIF),
+                Target("PDF to BMP", "1-04", ".bmp", image: EnumImageMode.BMP),
+                Target("PDF to EMF", "1-04", ".emf", image: EnumImageMode.EMF),
+                Target("PDF to Text", "1-05", ".txt"),
+                Target("PDF to HTML", "1-06", ".html"),
+                Target("PDF to EPUB", "1-07", ".epub"),
+                Target("OCR to Word", "1-01", ".docx", 2),
+                Target("OCR to Excel", "1-02", ".xlsx", 2),
+                Target("Word, Excel, PowerPoint, DWG, EPUB to PDF", "2-01", ".pdf"),
+                Target("Split / extract pages", "3-01", ".pdf"),
+                Target("Decrypt (password in page range)", "3-02", ".pdf"),
+                Target("Compress", "3-03", ".pdf"),
+                Target("Extract images", "3-05", ".png"),
+                Target("Rotate 90", "3-06", ".pdf"),
+                Target("Rotate 180", "3-06", ".pdf", rotate: 1),
+                Target("Rotate 270", "3-06", ".pdf", rotate: 2),
             };
             SelectedTarget = Targets[0];
         }
 
-        private static ConvertTarget T(string name, string action, string ext, int mode = 1,
+        private static ConvertTarget Target(string name, string action, string ext, int mode = 1,
             EnumImageMode image = EnumImageMode.PNG, int rotate = 0)
         {
             return new ConvertTarget { Name = name, Action = action, Ext = ext, Mode = mode, ImageMode = (int)image, RotateIndex = rotate };
@@ -165,7 +168,7 @@ namespace SolmeRen.ViewModel
             var option = new ConvertOption
             {
                 InputFile = f.FileName,
-                OutPath = OutPathFor(f.FileName, t.Ext),
+                OutPath = OutPathFor(f.FileName, t.Action == "1-04" ? ".png" : t.Ext),
                 PageRange = f.PageRange,
                 IsUser = IsUser,
                 UserInfo = UserInfo,
@@ -194,9 +197,15 @@ namespace SolmeRen.ViewModel
             {
                 c.Convert(option);
             }
-            if (f.Status >= 100)
+            var output = Path.ChangeExtension(option.OutPath, t.Ext);
+            if (f.Status >= 100 && !File.Exists(output))
             {
-                f.OutPut = option.OutPath;
+                f.Status = -1;
+                f.ConvertError = "This file cannot be converted: " + t.Name;
+            }
+            else if (f.Status >= 100)
+            {
+                f.OutPut = output;
             }
             else if (f.Status < 0 && string.IsNullOrEmpty(f.ConvertError))
             {

@@ -60,7 +60,7 @@ namespace SolmeRen.Tests
         }
 
         [Fact]
-        public async Task PdfToWordAndText()
+        public async Task PdfToWordTextAndTiff()
         {
             var pdf = Add(Pdf(Path.Combine(_dir, "a.pdf"), null, "Alpha page", "Bravo page"));
             _vm.OutputFolder = Path.Combine(_dir, "out");
@@ -69,6 +69,8 @@ namespace SolmeRen.Tests
             Assert.Contains("Bravo", OfficeFiles.DocxText(pdf.OutPut));
             await Run(pdf, "PDF to Text");
             Assert.Contains("Alpha", File.ReadAllText(pdf.OutPut));
+            await Run(pdf, "PDF to TIFF");
+            Assert.Equal(Path.Combine(_dir, "out", "a.tif"), pdf.OutPut);
         }
 
         [Fact]
@@ -99,6 +101,12 @@ namespace SolmeRen.Tests
             await _vm.Start();
             Assert.Equal(-1, png.Status);
             Assert.False(string.IsNullOrEmpty(png.ConvertError));
+
+            var pdf = Add(Pdf(Path.Combine(_dir, "a.pdf"), null, "one"));
+            _vm.SelectedTarget = _vm.Targets.Single(t => t.Name == "Word, Excel, PowerPoint, DWG, EPUB to PDF");
+            await _vm.Start();
+            Assert.Equal(-1, pdf.Status);
+            Assert.Equal("This file cannot be converted: " + _vm.SelectedTarget.Name, pdf.ConvertError);
         }
 
         [Fact]
