@@ -86,7 +86,7 @@ namespace Aspose.Cells
             Cells = new Cells(this);
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
         public bool IsVisible { get; set; } = true;
         public Cells Cells { get; }
         public PageSetup PageSetup { get; } = new PageSetup();

@@ -45,7 +45,7 @@ namespace Aspose.Slides
     public interface IAutoShape
     {
         TextFrame TextFrame { get; }
-        float Rotation { get; set; }
+        float Rotation { set; }
     }
 
     public class AutoShape : IAutoShape
@@ -96,7 +96,6 @@ namespace Aspose.Slides
 
     public interface IMasterSlide
     {
-        ShapeCollection Shapes { get; }
     }
 
     public class MasterSlide : IMasterSlide

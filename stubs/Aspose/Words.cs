@@ -318,12 +318,8 @@ namespace Aspose.Words.Drawing
 
     public class Shape : Node
     {
-        public Shape(Document doc, ShapeType shapeType) : base(doc)
-        {
-            ShapeType = shapeType;
-        }
+        public Shape(Document doc, ShapeType shapeType) : base(doc) { }
 
-        public ShapeType ShapeType { get; }
         public TextPath TextPath { get; private set; } = new TextPath();
         public Fill Fill { get; private set; } = new Fill();
         public double Width { get; set; }

@@ -18,8 +18,8 @@ namespace Aspose.Pdf.Devices
             Y = dpi;
         }
 
-        public int X { get; set; }
-        public int Y { get; set; }
+        public int X { get; }
+        public int Y { get; }
     }
 
     public abstract class ImageDevice

@@ -114,11 +114,6 @@ namespace Aspose.Pdf
             _images = images.ToList();
         }
 
-        public int Count
-        {
-            get { return _images.Count; }
-        }
-
         public IEnumerator<XImage> GetEnumerator()
         {
             return _images.GetEnumerator();
