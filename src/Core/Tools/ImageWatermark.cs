@@ -10,6 +10,9 @@ namespace SolmeRen.Core.Tools
     /// </summary>
     internal static class ImageWatermark
     {
+        // libgdiplus is not safe for text on several threads, so all System.Drawing text takes this lock.
+        internal static readonly object TextLock = new object();
+
         /// <summary>
         /// Returns the image with the text on it, as PNG.
         /// </summary>
@@ -49,15 +52,18 @@ namespace SolmeRen.Core.Tools
         private static Bitmap Draw(Image image)
         {
             var marked = new Bitmap(image.Width, image.Height);
-            using (var g = Graphics.FromImage(marked))
-            using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(image.Width / 12f, 8f), GraphicsUnit.Pixel))
-            using (var brush = new SolidBrush(Color.FromArgb(128, Color.Gray)))
+            lock (TextLock)
             {
-                g.DrawImage(image, 0, 0, image.Width, image.Height);
-                var size = g.MeasureString(bnWaterMark.TrialText, font);
-                g.TranslateTransform(image.Width / 2f, image.Height / 2f);
-                g.RotateTransform(-40);
-                g.DrawString(bnWaterMark.TrialText, font, brush, -size.Width / 2, -size.Height / 2);
+                using (var g = Graphics.FromImage(marked))
+                using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(image.Width / 12f, 8f), GraphicsUnit.Pixel))
+                using (var brush = new SolidBrush(Color.FromArgb(128, Color.Gray)))
+                {
+                    g.DrawImage(image, 0, 0, image.Width, image.Height);
+                    var size = g.MeasureString(bnWaterMark.TrialText, font);
+                    g.TranslateTransform(image.Width / 2f, image.Height / 2f);
+                    g.RotateTransform(-40);
+                    g.DrawString(bnWaterMark.TrialText, font, brush, -size.Width / 2, -size.Height / 2);
+                }
             }
             return marked;
         }

@@ -70,21 +70,24 @@ namespace Aspose.Pdf.Devices
                         // An image System.Drawing cannot decode is left out.
                     }
                 }
-                var family = FontFamily.GenericSansSerif;
-                var ascent = (float)family.GetCellAscent(FontStyle.Regular) / family.GetEmHeight(FontStyle.Regular);
-                foreach (var l in pig.Letters)
+                lock (SolmeRen.Core.Tools.ImageWatermark.TextLock)
                 {
-                    if (string.IsNullOrWhiteSpace(l.Value)) continue;
-                    var size = (float)(Math.Max(1, l.PointSize) * sy);
-                    var rgb = l.Color != null ? l.Color.ToRGBValues() : (0.0, 0.0, 0.0);
-                    using (var font = new Font(family, size, GraphicsUnit.Pixel))
-                    using (var brush = new SolidBrush(Color.FromArgb((int)(rgb.Item1 * 255), (int)(rgb.Item2 * 255), (int)(rgb.Item3 * 255))))
+                    var family = FontFamily.GenericSansSerif;
+                    var ascent = (float)family.GetCellAscent(FontStyle.Regular) / family.GetEmHeight(FontStyle.Regular);
+                    foreach (var l in pig.Letters)
                     {
-                        var state = g.Save();
-                        g.TranslateTransform((float)(l.StartBaseLine.X * sx), (float)((height - l.StartBaseLine.Y) * sy));
-                        g.RotateTransform(-(float)(Math.Atan2(l.EndBaseLine.Y - l.StartBaseLine.Y, l.EndBaseLine.X - l.StartBaseLine.X) * 180 / Math.PI));
-                        g.DrawString(l.Value, font, brush, 0, -size * ascent, StringFormat.GenericTypographic);
-                        g.Restore(state);
+                        if (string.IsNullOrWhiteSpace(l.Value)) continue;
+                        var size = (float)(Math.Max(1, l.PointSize) * sy);
+                        var rgb = l.Color != null ? l.Color.ToRGBValues() : (0.0, 0.0, 0.0);
+                        using (var font = new Font(family, size, GraphicsUnit.Pixel))
+                        using (var brush = new SolidBrush(Color.FromArgb((int)(rgb.Item1 * 255), (int)(rgb.Item2 * 255), (int)(rgb.Item3 * 255))))
+                        {
+                            var state = g.Save();
+                            g.TranslateTransform((float)(l.StartBaseLine.X * sx), (float)((height - l.StartBaseLine.Y) * sy));
+                            g.RotateTransform(-(float)(Math.Atan2(l.EndBaseLine.Y - l.StartBaseLine.Y, l.EndBaseLine.X - l.StartBaseLine.X) * 180 / Math.PI));
+                            g.DrawString(l.Value, font, brush, 0, -size * ascent, StringFormat.GenericTypographic);
+                            g.Restore(state);
+                        }
                     }
                 }
             }
