@@ -118,6 +118,11 @@ namespace Aspose.Slides
             _items.RemoveAt(index);
         }
 
+        internal void Clear()
+        {
+            _items.Clear();
+        }
+
         public ISlide AddClone(ISlide sourceSlide)
         {
             var slide = new Slide();
@@ -214,7 +219,11 @@ namespace Aspose.Slides
             pdf.Save(stream);
         }
 
-        public void Dispose() { }
+        /// <summary>Releases the slides, as the library frees a disposed presentation.</summary>
+        public void Dispose()
+        {
+            Slides.Clear();
+        }
 
         internal void Write(Stream output, IEnumerable<Slide> slides)
         {

@@ -97,6 +97,7 @@ namespace SolmeRen.Core.Tools
                 {
                     ((MasterSlide)master).Shapes.Clear();
                 }
+                tmpPresentation.Dispose();
                 var toIndex = (i - 1) * pagecount;
                 var lastIndex = (i * pagecount) > topagecount ? topagecount : i * pagecount;
                 for (int pageindex = toIndex; pageindex < lastIndex; pageindex++)
@@ -152,8 +153,8 @@ namespace SolmeRen.Core.Tools
                             {
                                 pres.Slides.AddClone(slide);
                             }
+                            source.Dispose();
                         }
-                        source.Dispose();
                         sbop.Append(u.ToString() + ",");
                     }
                     catch
@@ -231,11 +232,11 @@ namespace SolmeRen.Core.Tools
                         presout.Slides.AddClone(slide);
 
                     }
+                    p.Dispose();
                 }
 
                 fs.Close();
                 fs.Dispose();
-                p.Dispose();
                 //删除临时元素
                 if (File.Exists(point1))
                 {
@@ -255,6 +256,7 @@ namespace SolmeRen.Core.Tools
             // The split temporary PDF is removed only after the output is saved.
             if (File.Exists(tempFilePath))
             {
+                pdfFile.Dispose();
                 File.Delete(tempFilePath);
             }
         }
