@@ -42,10 +42,12 @@ namespace SolmeRen.Core
             // Only jobs created within the last _ocrTimeOut minutes are polled; with a 10-minute
             // timeout, a check at 12:00 skips jobs created before 11:50.
             var startTime = DateTime.UtcNow.AddMinutes(0 - BnConfig._ocrTimeOut);
-            var ids = CovertingItems
-                .Where(x => x.Status<=200 && x.created>startTime)
-                .Select(x => x.Id)
-                .ToList();
+            List<string> ids;
+            lock (CovertingItems)
+                ids = CovertingItems
+                    .Where(x => x.Status<=200 && x.created>startTime)
+                    .Select(x => x.Id)
+                    .ToList();
             if(ids.Count>0)
             {
                 var ret = _webUtils.DoPost<CustomJson<List<OCRItem>>>("ocr_bus", new OCRBusReq() { ids = ids });
@@ -54,6 +56,7 @@ namespace SolmeRen.Core
                 // next tick.
                 if (ret.code == 1)
                 {
+                    lock (CovertingItems)
                     foreach (var item in ret.data)
                     {
                         // Removing before adding replaces the old entry, so the list keeps one
@@ -69,23 +72,24 @@ namespace SolmeRen.Core
         {
             // Returns null while the job is still at status 200 or below, or when the Id is
             // absent.
-            var retitem = CovertingItems.FirstOrDefault(x => x.Status>200 && x.Id == Id);
-            return retitem;
+            lock (CovertingItems)
+                return CovertingItems.FirstOrDefault(x => x.Status>200 && x.Id == Id);
         }
 
         public void Push(string Id)
         {
-
-            CovertingItems.Add(new OCRItem()
-            {
-                Id = Id,
-                created = DateTime.UtcNow
-            });
+            lock (CovertingItems)
+                CovertingItems.Add(new OCRItem()
+                {
+                    Id = Id,
+                    created = DateTime.UtcNow
+                });
         }
 
         public void Remove(string Id)
         {
-            CovertingItems.RemoveAll(x => x.Id == Id);
+            lock (CovertingItems)
+                CovertingItems.RemoveAll(x => x.Id == Id);
         }
 
         /// <summary>

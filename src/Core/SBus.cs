@@ -34,12 +34,15 @@ namespace SolmeRen.Core
             var startTime=DateTime.UtcNow.AddMinutes(0-BnConfig._ocrTimeOut);
             // Only items at status 200 or below and created within the last _ocrTimeOut minutes
             // are polled; with a timeout of 10, an item pushed 11 minutes ago is skipped but kept.
-            var tmpIds = CovertingItems.Where(x => x.Status <= 200 && x.created > startTime).Select(x => { return x.Id; }).ToList();
+            List<string> tmpIds;
+            lock (CovertingItems)
+                tmpIds = CovertingItems.Where(x => x.Status <= 200 && x.created > startTime).Select(x => { return x.Id; }).ToList();
             if (tmpIds.Count>0)
             {
                  var resp = _webUtils.DoPost<CustomJson<List<SItem>>>("s_bus", new OCRBusReq() { ids =tmpIds });
                 if (resp.code == 1)
                 {
+                    lock (CovertingItems)
                     foreach (var item in resp.data)
                     {
                         // Removing first keeps one entry per Id, replaced by the server copy.
@@ -53,15 +56,18 @@ namespace SolmeRen.Core
         public SItem Get(string Id)
         {
             // Returns null until the item's status passes 200, or for an unknown Id.
-            return CovertingItems.FirstOrDefault(x => x.Status > 200 && x.Id == Id);
+            lock (CovertingItems)
+                return CovertingItems.FirstOrDefault(x => x.Status > 200 && x.Id == Id);
         }
         public void Push(string Id)
         {
-            CovertingItems.Add(new SItem() { Id = Id,created=DateTime.UtcNow });
+            lock (CovertingItems)
+                CovertingItems.Add(new SItem() { Id = Id,created=DateTime.UtcNow });
         }
         public void Remove(string Id)
         {
-            CovertingItems.RemoveAll(x => x.Id == Id);
+            lock (CovertingItems)
+                CovertingItems.RemoveAll(x => x.Id == Id);
         }
         public static SBus GetInstance()
         {

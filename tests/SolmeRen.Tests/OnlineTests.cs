@@ -13,6 +13,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.Zip;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -290,6 +291,21 @@ namespace SolmeRen.Tests
                 Thread.Sleep(500);
             Assert.Equal((int)OCRStatus.Done, OCRBus.GetInstance().Get(id).Status);
             Assert.Equal(700, SBus.GetInstance().Get(id).Status);
+        }
+
+        [Fact]
+        public void BusesTakeTasksFromManyThreadsAtOnce()
+        {
+            Parallel.For(0, 20000, i =>
+            {
+                var id = "many" + i;
+                OCRBus.GetInstance().Push(id);
+                SBus.GetInstance().Push(id);
+                Assert.Null(OCRBus.GetInstance().Get(id));
+                Assert.Null(SBus.GetInstance().Get(id));
+                OCRBus.GetInstance().Remove(id);
+                SBus.GetInstance().Remove(id);
+            });
         }
 
         private ConvertOption Ocr(string pdf, string output, string action, bool isUser, int ocrLevel, string mac)
