@@ -129,7 +129,7 @@ namespace SolmeRen.Core
                 id = id.Replace("\"", "");//remove doulb quote
                 // post to bus
                 OCRBus.GetInstance().Push(id);
-                // Blocks this thread until the bus holds a result for this id.
+                // Blocks this thread until the bus holds a result for this id or the task times out.
                 OCRItem oitem = WaitResultFromBus(id);
 
                 AddStep(10);
@@ -202,8 +202,15 @@ namespace SolmeRen.Core
         private OCRItem WaitResultFromBus(string Id)
         {
             OCRItem item;
+            var timeout = DateTime.UtcNow.AddMinutes(BnConfig._ocrTimeOut);
             while((item = OCRBus.GetInstance().Get(Id))==null)
             {
+                // The bus stops polling a task after _ocrTimeOut minutes, so no result can come later.
+                if (DateTime.UtcNow > timeout)
+                {
+                    OCRBus.GetInstance().Remove(Id);
+                    throw new OCRException("OCR Timeout");
+                }
                 Thread.Sleep(2000);
             }
             return item;
@@ -260,7 +267,7 @@ namespace SolmeRen.Core
         {
             // The result URL is passed as the u parameter so the server fetches the file on the
             // client's behalf.
-            string convertApi = string.Format("{0}{1}?u={2}", WebUtils.ocrApiBaseUrl, "OCR/DownloadConvertedFile", url);
+            string convertApi = string.Format("{0}{1}?u={2}", WebUtils.ocrApiBaseUrl, "OCR/DownloadConvertedFile", Uri.EscapeDataString(url));
             try
             {
                 DoDownloadConvertedFile(convertApi, path);

@@ -140,8 +140,15 @@ namespace SolmeRen.Core
         private SItem WaitResultFromBus(string Id)
         {
             SItem item;
+            var timeout = DateTime.UtcNow.AddMinutes(BnConfig._ocrTimeOut);
             while ((item = SBus.GetInstance().Get(Id)) == null)
             {
+                // The bus stops polling a task after _ocrTimeOut minutes, so no result can come later.
+                if (DateTime.UtcNow > timeout)
+                {
+                    SBus.GetInstance().Remove(Id);
+                    throw new SException("Convert Timeout");
+                }
                 Thread.Sleep(2000);
             }
             return item;
@@ -149,7 +156,7 @@ namespace SolmeRen.Core
 
         private void DownloadConvertedFileFromOurServer(string relativeOutPath, string path)
         {
-            string convertApi = string.Format("{0}{1}?u={2}", WebUtils.ocrApiBaseUrl, "S/DownloadFile", relativeOutPath);
+            string convertApi = string.Format("{0}{1}?u={2}", WebUtils.ocrApiBaseUrl, "S/DownloadFile", Uri.EscapeDataString(relativeOutPath));
             try
             {
                 DoDownloadConvertedFile(convertApi, path);

@@ -294,6 +294,32 @@ namespace SolmeRen.Tests
         }
 
         [Fact]
+        public void ATaskPastTheTimeoutEndsWithAnError()
+        {
+            var timeout = BnConfig._ocrTimeOut;
+            var enabled = BnConfig._enableSFExcel;
+            BnConfig._ocrTimeOut = 0;
+            BnConfig._enableSFExcel = true;
+            try
+            {
+                var server = Option(Pdf(Path.Combine(_dir, "late.pdf"), null, "Late table"), Path.Combine(_dir, "late.xlsx"), "1-02");
+                foreach (var o in new[] { server, Ocr(ScannedPdf("Late Scanned"), "late.docx", "1-01", true, 1, "ready") })
+                {
+                    Exception error = null;
+                    var run = Task.Run(() => Run(o, e => error = e));
+                    Assert.True(run.Wait(TimeSpan.FromSeconds(60)), o.OutPath);
+                    Assert.Equal(-1, run.Result.Last());
+                    Assert.EndsWith("Timeout", error.Message);
+                }
+            }
+            finally
+            {
+                BnConfig._ocrTimeOut = timeout;
+                BnConfig._enableSFExcel = enabled;
+            }
+        }
+
+        [Fact]
         public void BusesTakeTasksFromManyThreadsAtOnce()
         {
             Parallel.For(0, 20000, i =>
