@@ -106,6 +106,13 @@ namespace SolmeRen.Tests
             Assert.Equal(100, Convert(Option(TwoPagePdf(), output)).Last());
             Assert.Contains("Bravo", File.ReadAllText(output));
             Assert.True(File.Exists(Path.Combine(_dir, "out_files", "style.css")));
+
+            // A name that holds ".html" elsewhere: the save ends the wait, whatever its folder.
+            var saved = Path.Combine(_dir, "page.html.html");
+            var run = System.Threading.Tasks.Task.Run(() => Convert(Option(TwoPagePdf(), saved)));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(100, run.Result.Last());
+            Assert.True(File.Exists(Path.Combine(_dir, "page.html_files", "style.css")));
         }
 
         [Fact]

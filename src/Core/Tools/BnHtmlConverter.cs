@@ -40,18 +40,18 @@ namespace SolmeRen.Core.Tools
             thread.Start();
             if (pdfFile.Pages.Count == 0)
             {
+                thread.Join();
                 return;
             }
-            string filesFolder = fileOutPath.Replace(".html", "_files");
-            while (true)
+            // The loop ends with the save itself, which may write style.css before it finishes.
+            while (!thread.Join(1000))
             {
-                if (System.IO.Directory.Exists(filesFolder) && System.IO.Directory.GetFiles(filesFolder, "style.css").Length != 0)
-                {
-                    break;
-                }
-                Thread.Sleep(1000);
                 var eachTaskStep = GetStepPercentage(100, 0.9);
                 AddStep(eachTaskStep);
+            }
+            if (par.error != null)
+            {
+                throw par.error;
             }
         }
 
@@ -85,9 +85,18 @@ namespace SolmeRen.Core.Tools
             private Aspose.Pdf.Document _pdfDochtml = new Aspose.Pdf.Document();
 
 
+            public Exception error;
+
             public void pdf_to_html_callback()
             {
-                pdfDochtml.Save(outfilePath, Aspose.Pdf.SaveFormat.Html);
+                try
+                {
+                    pdfDochtml.Save(outfilePath, Aspose.Pdf.SaveFormat.Html);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
             }
 
             public string outfilePath
