@@ -123,7 +123,7 @@ namespace SolmeRen.Core
                     var imgbyte = new byte[fs.Length];
                     fs.Read(imgbyte, 0, int.Parse(fs.Length.ToString()));
                     bytes = new MemoryStream(imgbyte);
-                    var im = new Bitmap(fs);
+                    var im = new Bitmap(new MemoryStream(imgbyte));
                     fs.Flush();
                     fs.Close();
                     fs.Dispose();
@@ -163,6 +163,7 @@ namespace SolmeRen.Core
                             }
                         }
                     }
+                    im.Dispose();
                     page.FreeMemory();
                     if (isBreak)
                     {

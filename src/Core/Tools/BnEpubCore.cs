@@ -73,8 +73,10 @@ namespace SolmeRen.Core.Tools
 					};
 
 					process.Start();
+					// Standard error is read alongside, so a full error pipe cannot stop the plug-in.
+					var errorRead = process.StandardError.ReadToEndAsync();
 					string terr = process.StandardOutput.ReadToEnd();
-                    string tout = process.StandardError.ReadToEnd();
+                    string tout = errorRead.Result;
                     process.WaitForExit();
                     string t = string.Format("{0}\n{1}",tout,terr);
                     if (!string.IsNullOrEmpty(t))

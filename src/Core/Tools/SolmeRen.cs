@@ -169,7 +169,7 @@ namespace SolmeRen.Core.Tools
 
         private string ZipFile(IEnumerable<string> toZipfiles)
         {
-            var fileName = string.Format("{0}.zip", DateTime.UtcNow.ToString("yyMMddhhmmss"));
+            var fileName = string.Format("{0}{1:N}.zip", DateTime.UtcNow.ToString("yyMMddHHmmss"), Guid.NewGuid());
             var toCreateFile = Path.Combine(TempFolder, fileName);
             using (FileStream fsOut = File.Create(toCreateFile))
             {

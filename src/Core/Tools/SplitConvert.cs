@@ -12,11 +12,12 @@ namespace SolmeRen.Core.Tools
 
         public override void Convert(ConvertOption o)
         {
+            Aspose.Pdf.Document document = null, tmp = null;
             try
             {
                 OnProcessUpdatedEvent(20, null);
-                var document = new Aspose.Pdf.Document();
-                var tmp = new Aspose.Pdf.Document(o.InputFile, o.FilePwd);
+                document = new Aspose.Pdf.Document();
+                tmp = new Aspose.Pdf.Document(o.InputFile, o.FilePwd);
                 var selectedPages = GetSelectedPageNumbers(o.PageRange, tmp.Pages.Count, o.IsUser);
 
                 var init = 20d;
@@ -43,8 +44,6 @@ namespace SolmeRen.Core.Tools
                     {
                         document.Save(o.OutPath);
                     }
-                    document.FreeMemory();
-                    document.Dispose();
                 }
 
                 OnProcessUpdatedEvent(100, null);
@@ -52,6 +51,18 @@ namespace SolmeRen.Core.Tools
             catch (Exception ex)
             {
                 OnProcessUpdatedEvent(-1, ex);
+            }
+            finally
+            {
+                if (document != null)
+                {
+                    document.FreeMemory();
+                    document.Dispose();
+                }
+                if (tmp != null)
+                {
+                    tmp.Dispose();
+                }
             }
         }
     }
