@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using SolmeRen.Core;
 using Xunit;
@@ -100,7 +101,7 @@ namespace SolmeRen.Tests
         }
 
         [Fact]
-        public void PdfToHtmlWritesTheTextAndTheStyleSheet()
+        public async Task PdfToHtmlWritesTheTextAndTheStyleSheet()
         {
             var output = Path.Combine(_dir, "out.html");
             Assert.Equal(100, Convert(Option(TwoPagePdf(), output)).Last());
@@ -109,9 +110,9 @@ namespace SolmeRen.Tests
 
             // A name that holds ".html" elsewhere: the save ends the wait, whatever its folder.
             var saved = Path.Combine(_dir, "page.html.html");
-            var run = System.Threading.Tasks.Task.Run(() => Convert(Option(TwoPagePdf(), saved)));
-            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
-            Assert.Equal(100, run.Result.Last());
+            var run = Task.Run(() => Convert(Option(TwoPagePdf(), saved)));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))));
+            Assert.Equal(100, (await run).Last());
             Assert.True(File.Exists(Path.Combine(_dir, "page.html_files", "style.css")));
         }
 

@@ -294,7 +294,7 @@ namespace SolmeRen.Tests
         }
 
         [Fact]
-        public void ATaskPastTheTimeoutEndsWithAnError()
+        public async Task ATaskPastTheTimeoutEndsWithAnError()
         {
             var timeout = BnConfig._ocrTimeOut;
             var enabled = BnConfig._enableSFExcel;
@@ -307,8 +307,8 @@ namespace SolmeRen.Tests
                 {
                     Exception error = null;
                     var run = Task.Run(() => Run(o, e => error = e));
-                    Assert.True(run.Wait(TimeSpan.FromSeconds(60)), o.OutPath);
-                    Assert.Equal(-1, run.Result.Last());
+                    Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))));
+                    Assert.Equal(-1, (await run).Last());
                     Assert.EndsWith("Timeout", error.Message);
                 }
             }
