@@ -123,10 +123,10 @@ namespace SolmeRen.Core
                     var imgbyte = new byte[fs.Length];
                     fs.Read(imgbyte, 0, int.Parse(fs.Length.ToString()));
                     bytes = new MemoryStream(imgbyte);
-                    var im = new Bitmap(new MemoryStream(imgbyte));
                     fs.Flush();
                     fs.Close();
                     fs.Dispose();
+                    var im = new Bitmap(new MemoryStream(imgbyte));
                     page.PageInfo.Margin.Bottom = 0;
                     page.PageInfo.Margin.Top = 0;
                     page.PageInfo.Margin.Left = 0;
