@@ -14,8 +14,8 @@ using S = DocumentFormat.OpenXml.Spreadsheet;
 namespace SolmeRen.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4 and 6 to 11: the conversions to and from the Office formats, images, HTML,
-    /// EPUB and DWG, and the trial rules on their output (19).
+    /// The conversions to and from the Office formats, images, HTML, EPUB and DWG, and the trial
+    /// rules on their output.
     /// </summary>
     public class ConversionTests
     {

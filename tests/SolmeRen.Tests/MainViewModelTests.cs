@@ -11,8 +11,8 @@ using static SolmeRen.Tests.TestFiles;
 namespace SolmeRen.Tests
 {
     /// <summary>
-    /// Job 27: the main window's view model, driven as the window drives it, as a trial user,
-    /// with the stand-in server running.
+    /// The main window's view model, driven as the window drives it, as a trial user, with the
+    /// stand-in server running.
     /// </summary>
     public class MainViewModelTests : IClassFixture<StandIn>
     {

@@ -97,7 +97,8 @@ namespace SolmeRen.Tests
     }
 
     /// <summary>
-    /// Jobs 21 to 25 through the stand-in server, then the rules they rest on.
+    /// Licence, recharge, trial info, OCR and server conversion through the stand-in server, then
+    /// the rules they rest on.
     /// </summary>
     public class OnlineTests : IClassFixture<StandIn>
     {

@@ -11,8 +11,7 @@ using static SolmeRen.Tests.TestFiles;
 namespace SolmeRen.Tests
 {
     /// <summary>
-    /// Jobs 5 and 12 to 20: PDF to text, the PDF tools, merge, images to PDF, the trial rules and
-    /// the file facts.
+    /// PDF to text, the PDF tools, merge, images to PDF, the trial rules and the file facts.
     /// </summary>
     public class PdfToolsTests
     {
