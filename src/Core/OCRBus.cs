@@ -16,7 +16,7 @@ namespace SolmeRen.Core
     internal sealed class OCRBus
     {
         private WebUtils _webUtils;
-        private List<OCRItem> CovertingItems;
+        private List<OCRItem> ConvertingItems;
         private static OCRBus uniqueInstance;
 
         //轮询计时器
@@ -29,7 +29,7 @@ namespace SolmeRen.Core
         /// </summary>
         private OCRBus()
         {
-            CovertingItems = new List<OCRItem>();
+            ConvertingItems = new List<OCRItem>();
             _webUtils = new WebUtils();
             // The interval is set in seconds and the timer takes milliseconds, so 5 becomes 5000.
             busTimer = new Timer(BnConfig._ocrBusInterval * 1000);
@@ -41,11 +41,11 @@ namespace SolmeRen.Core
         {
             // Only jobs created within the last _ocrTimeOut minutes are polled; with a 10-minute
             // timeout, a check at 12:00 skips jobs created before 11:50.
-            var startTime = DateTime.UtcNow.AddMinutes(0 - BnConfig._ocrTimeOut);
+            var startTime = DateTime.UtcNow.AddMinutes(-BnConfig._ocrTimeOut);
             List<string> ids;
-            lock (CovertingItems)
-                ids = CovertingItems
-                    .Where(x => x.Status<=200 && x.created>startTime)
+            lock (ConvertingItems)
+                ids = ConvertingItems
+                    .Where(x => x.Status <= (int)JobStatus.Processing && x.created>startTime)
                     .Select(x => x.Id)
                     .ToList();
             if(ids.Count>0)
@@ -56,13 +56,13 @@ namespace SolmeRen.Core
                 // next tick.
                 if (ret.code == 1)
                 {
-                    lock (CovertingItems)
+                    lock (ConvertingItems)
                     foreach (var item in ret.data)
                     {
                         // Removing before adding replaces the old entry, so the list keeps one
                         // item per Id carrying the server's latest status.
                         Remove(item.Id);
-                        CovertingItems.Add(item);
+                        ConvertingItems.Add(item);
                     }
                 }
             }
@@ -72,14 +72,14 @@ namespace SolmeRen.Core
         {
             // Returns null while the job is still at status 200 or below, or when the Id is
             // absent.
-            lock (CovertingItems)
-                return CovertingItems.FirstOrDefault(x => x.Status>200 && x.Id == Id);
+            lock (ConvertingItems)
+                return ConvertingItems.FirstOrDefault(x => x.Status > (int)JobStatus.Processing && x.Id == Id);
         }
 
         public void Push(string Id)
         {
-            lock (CovertingItems)
-                CovertingItems.Add(new OCRItem()
+            lock (ConvertingItems)
+                ConvertingItems.Add(new OCRItem()
                 {
                     Id = Id,
                     created = DateTime.UtcNow
@@ -88,8 +88,8 @@ namespace SolmeRen.Core
 
         public void Remove(string Id)
         {
-            lock (CovertingItems)
-                CovertingItems.RemoveAll(x => x.Id == Id);
+            lock (ConvertingItems)
+                ConvertingItems.RemoveAll(x => x.Id == Id);
         }
 
         /// <summary>

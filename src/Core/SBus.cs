@@ -14,14 +14,14 @@ namespace SolmeRen.Core
         /// <summary>
         /// 转换中文件
         /// </summary>
-        private List<SItem> CovertingItems;
+        private List<SItem> ConvertingItems;
         private static SBus uniqueInstance = null;
         WebUtils _webUtils;
         System.Timers.Timer busTimer;
         private static readonly object locker = new object();
         private SBus()
         {
-            CovertingItems = new List<SItem>();
+            ConvertingItems = new List<SItem>();
             _webUtils = new WebUtils();
             // Interval is in seconds; 5 becomes 5000 milliseconds.
             busTimer = new System.Timers.Timer(BnConfig._ocrBusInterval * 1000);
@@ -31,23 +31,23 @@ namespace SolmeRen.Core
         private void Run(object sender, ElapsedEventArgs e)
         {
             //查询未超时项的状态
-            var startTime=DateTime.UtcNow.AddMinutes(0-BnConfig._ocrTimeOut);
+            var startTime=DateTime.UtcNow.AddMinutes(-BnConfig._ocrTimeOut);
             // Only items at status 200 or below and created within the last _ocrTimeOut minutes
             // are polled; with a timeout of 10, an item pushed 11 minutes ago is skipped but kept.
-            List<string> tmpIds;
-            lock (CovertingItems)
-                tmpIds = CovertingItems.Where(x => x.Status <= 200 && x.created > startTime).Select(x => { return x.Id; }).ToList();
-            if (tmpIds.Count>0)
+            List<string> ids;
+            lock (ConvertingItems)
+                ids = ConvertingItems.Where(x => x.Status <= (int)JobStatus.Processing && x.created > startTime).Select(x => x.Id).ToList();
+            if (ids.Count>0)
             {
-                 var resp = _webUtils.DoPost<CustomJson<List<SItem>>>("s_bus", new OCRBusReq() { ids =tmpIds });
+                 var resp = _webUtils.DoPost<CustomJson<List<SItem>>>("s_bus", new OCRBusReq() { ids =ids });
                 if (resp.code == 1)
                 {
-                    lock (CovertingItems)
+                    lock (ConvertingItems)
                     foreach (var item in resp.data)
                     {
                         // Removing first keeps one entry per Id, replaced by the server copy.
                         Remove(item.Id);
-                        CovertingItems.Add(item);
+                        ConvertingItems.Add(item);
                     }
                 }
             }
@@ -56,18 +56,18 @@ namespace SolmeRen.Core
         public SItem Get(string Id)
         {
             // Returns null until the item's status passes 200, or for an unknown Id.
-            lock (CovertingItems)
-                return CovertingItems.FirstOrDefault(x => x.Status > 200 && x.Id == Id);
+            lock (ConvertingItems)
+                return ConvertingItems.FirstOrDefault(x => x.Status > (int)JobStatus.Processing && x.Id == Id);
         }
         public void Push(string Id)
         {
-            lock (CovertingItems)
-                CovertingItems.Add(new SItem() { Id = Id,created=DateTime.UtcNow });
+            lock (ConvertingItems)
+                ConvertingItems.Add(new SItem() { Id = Id,created=DateTime.UtcNow });
         }
         public void Remove(string Id)
         {
-            lock (CovertingItems)
-                CovertingItems.RemoveAll(x => x.Id == Id);
+            lock (ConvertingItems)
+                ConvertingItems.RemoveAll(x => x.Id == Id);
         }
         public static SBus GetInstance()
         {
