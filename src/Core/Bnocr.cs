@@ -91,7 +91,6 @@ namespace SolmeRen.Core
                             PageRange = pageRange,
                             NoWM = true
                         };
-                        subopt.NoWM = true;
                         pdfSplit.PopMessageEvent += OnPopMessageEvent;
                         pdfSplit.Convert(subopt);
                     }
@@ -126,7 +125,7 @@ namespace SolmeRen.Core
                 {
                     throw new Exception("Unexpected Error:Failed To OCR");
                 }
-                id = id.Replace("\"", "");//remove doulb quote
+                id = id.Replace("\"", "");//remove double quotes
                 // post to bus
                 OCRBus.GetInstance().Push(id);
                 // Blocks this thread until the bus holds a result for this id or the task times out.
@@ -246,17 +245,17 @@ namespace SolmeRen.Core
         {
             using (HttpWebResponse resp = (WebRequest.Create(url) as HttpWebRequest).GetResponse() as HttpWebResponse)
             {
-                using (Stream filest = resp.GetResponseStream())
+                using (Stream responseStream = resp.GetResponseStream())
                 {
-                    using (Stream files = new FileStream(path, FileMode.Create))
+                    using (Stream fileStream = new FileStream(path, FileMode.Create))
                     {
-                        byte[] bytes2 = new byte[1024];
-                        int readCount = filest.Read(bytes2, 0, bytes2.Length);
+                        byte[] buffer = new byte[1024];
+                        int readCount = responseStream.Read(buffer, 0, buffer.Length);
                         while (readCount > 0)
                         {
 
-                            files.Write(bytes2, 0, readCount);
-                            readCount = filest.Read(bytes2, 0, bytes2.Length);
+                            fileStream.Write(buffer, 0, readCount);
+                            readCount = responseStream.Read(buffer, 0, buffer.Length);
                         }
                     }
                 }
@@ -354,7 +353,7 @@ namespace SolmeRen.Core
                 wUtils.DoPost("OcrJobOnFailed", freq, "utf-8");
              }catch(Exception e)
             {
-                _bnLogger.Err(string.Format("ResetJobPageCount Failed:{0}", e.Message.ToString()));
+                _bnLogger.Err(string.Format("ResetJobPageCount Failed:{0}", e.Message));
             }
         }
     }

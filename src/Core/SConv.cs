@@ -40,7 +40,6 @@ namespace SolmeRen.Core
                 // unchanged.
                 if (!string.IsNullOrEmpty(option.PageRange) || (option.IsUser == false))
                 {
-                    new BnConfig();
                     inFile = tmpPdf;
 
                     MakeSureDir(TempFolder);
@@ -63,7 +62,6 @@ namespace SolmeRen.Core
                             PageRange = pageRange,
                             NoWM = true
                         };
-                        subopt.NoWM = true;
                         pdfSplit.PopMessageEvent += OnPopMessageEvent;
                         pdfSplit.Convert(subopt);
                     }
@@ -89,7 +87,7 @@ namespace SolmeRen.Core
                 {
                     throw new Exception("Unexpected Error:Failed To Convert");
                 }
-                id = id.Replace("\"", "");//remove doulb quote
+                id = id.Replace("\"", "");//remove double quotes
                 // post to bus
                 SBus.GetInstance().Push(id);
                 SItem oitem = WaitResultFromBus(id);
@@ -176,17 +174,17 @@ namespace SolmeRen.Core
             request.Timeout = BnConfig._downloadTimeout;
             using (HttpWebResponse resp = request == null ? null : (request.GetResponse() as HttpWebResponse))
             {
-                using (Stream filest = resp.GetResponseStream())
+                using (Stream responseStream = resp.GetResponseStream())
                 {
-                    using (Stream files = new FileStream(path, FileMode.Create))
+                    using (Stream fileStream = new FileStream(path, FileMode.Create))
                     {
-                        byte[] bytes2 = new byte[1024];
-                        int readCount = filest.Read(bytes2, 0, bytes2.Length);
+                        byte[] buffer = new byte[1024];
+                        int readCount = responseStream.Read(buffer, 0, buffer.Length);
                         while (readCount > 0)
                         {
 
-                            files.Write(bytes2, 0, readCount);
-                            readCount = filest.Read(bytes2, 0, bytes2.Length);
+                            fileStream.Write(buffer, 0, readCount);
+                            readCount = responseStream.Read(buffer, 0, buffer.Length);
                         }
                     }
                 }
