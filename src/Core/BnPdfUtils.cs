@@ -44,15 +44,15 @@ namespace SolmeRen.Core
                 if (o.InputFiles != null && o.InputFiles.Count != 0)
                 {
                     var document = new Document();
-                    double setp = 20.0;
-                    double setpOffset = 70.0f / (o.InputFiles.Count * 1.0);
+                    double step = 20.0;
+                    double stepOffset = 70.0 / o.InputFiles.Count;
                     foreach (var mergeFile in o.InputFiles)
                     {
                         try
                         {
-                            var tmp = new Document(mergeFile.Input, mergeFile.Pwd);
-                            GetSelectedPageNumbers(mergeFile.PageRange, tmp.Pages.Count, o.IsUser)
-                                .ForEach(x => document.Pages.Add(tmp.Pages[x]));
+                            var source = new Document(mergeFile.Input, mergeFile.Pwd);
+                            GetSelectedPageNumbers(mergeFile.PageRange, source.Pages.Count, o.IsUser)
+                                .ForEach(x => document.Pages.Add(source.Pages[x]));
                         }
                         catch (Exception ex)
                         {
@@ -60,8 +60,8 @@ namespace SolmeRen.Core
                         }
                         finally
                         {
-                            setp += setpOffset;
-                            OnProcessUpdatedEvent((int)setp, null, false);
+                            step += stepOffset;
+                            OnProcessUpdatedEvent((int)step, null, false);
                         }
                     }
                     if (document.Pages.Count > 0)
@@ -121,7 +121,7 @@ namespace SolmeRen.Core
                     var page = document.Pages.Add();
                     var fs = new FileStream(inNames[i], FileMode.Open, FileAccess.Read);
                     var imgbyte = new byte[fs.Length];
-                    fs.Read(imgbyte, 0, int.Parse(fs.Length.ToString()));
+                    fs.Read(imgbyte, 0, imgbyte.Length);
                     bytes = new MemoryStream(imgbyte);
                     fs.Flush();
                     fs.Close();

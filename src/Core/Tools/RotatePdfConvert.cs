@@ -21,35 +21,31 @@ namespace SolmeRen.Core.Tools
             try
             {
                 OnProcessUpdatedEvent(20,null);
-                var filename = o.InputFile;
-                var outputfile = o.OutPath;
-                Document document = new Document(filename, string.IsNullOrEmpty(o.FilePwd) ? "" : o.FilePwd);
-                int PageCount = document.Pages.Count;
-                List<int> selectedPages = GetSelectedPageNumbers(o.PageRange, PageCount,o.IsUser);
+                Document document = new Document(o.InputFile, string.IsNullOrEmpty(o.FilePwd) ? "" : o.FilePwd);
+                List<int> selectedPages = GetSelectedPageNumbers(o.PageRange, document.Pages.Count,o.IsUser);
                 // Spreads 70 progress points over the selected pages, so progress runs from 20 to
                 // about 90 before the final 100.
-                var step = 70.0f / (selectedPages.Count * 1.00);
-                var init = 20d;
+                var step = 70.0 / selectedPages.Count;
+                var progress = 20d;
 
-                var dgree = 90;
                 // RotateIndex 0 gives 90 degrees, 1 gives 180 and 2 gives 270.
-                dgree = 90 + o.RotateIndex*90;
+                var degree = 90 + o.RotateIndex*90;
                 using (PdfPageEditor pdfPageEdit = new PdfPageEditor())
                 {
 
                     pdfPageEdit.BindPdf(document);
                     foreach (var pageIndex in selectedPages)
                     {
-                        Rotate(pdfPageEdit, document, pageIndex, dgree);
-                        init += step;
-                        OnProcessUpdatedEvent((int)init, null);
+                        Rotate(pdfPageEdit, document, pageIndex, degree);
+                        progress += step;
+                        OnProcessUpdatedEvent((int)progress, null);
                     }
 
                     // The edits are saved to a temporary file first, because DoSave reloads that
                     // file to decide on watermarking.
                     pdfPageEdit.Save(tmpFile);
                 }
-                DoSave(tmpFile,outputfile,o);
+                DoSave(tmpFile,o.OutPath,o);
                 OnProcessUpdatedEvent(100,null);
                 document.Dispose();
             }

@@ -12,24 +12,24 @@ namespace SolmeRen.Core.Tools
 
         public override void Convert(ConvertOption o)
         {
-            Aspose.Pdf.Document document = null, tmp = null;
+            Aspose.Pdf.Document document = null, source = null;
             try
             {
                 OnProcessUpdatedEvent(20, null);
                 document = new Aspose.Pdf.Document();
-                tmp = new Aspose.Pdf.Document(o.InputFile, o.FilePwd);
-                var selectedPages = GetSelectedPageNumbers(o.PageRange, tmp.Pages.Count, o.IsUser);
+                source = new Aspose.Pdf.Document(o.InputFile, o.FilePwd);
+                var selectedPages = GetSelectedPageNumbers(o.PageRange, source.Pages.Count, o.IsUser);
 
-                var init = 20d;
+                var progress = 20d;
                 // The step divides by the total page count, not the selected count, so with fewer
                 // pages selected progress stays below 90 until the final 100.
-                var step = (100 - init - 10) / (tmp.Pages.Count * 1.00);
+                var step = (100 - progress - 10) / source.Pages.Count;
 
                 selectedPages.ForEach(x =>
                 {
-                    document.Pages.Add(tmp.Pages[x]);
-                    init += step;
-                    OnProcessUpdatedEvent((int)init, null);
+                    document.Pages.Add(source.Pages[x]);
+                    progress += step;
+                    OnProcessUpdatedEvent((int)progress, null);
                 });
 
                 // When no page was selected, nothing is written, yet progress still reports 100.
@@ -59,9 +59,9 @@ namespace SolmeRen.Core.Tools
                     document.FreeMemory();
                     document.Dispose();
                 }
-                if (tmp != null)
+                if (source != null)
                 {
-                    tmp.Dispose();
+                    source.Dispose();
                 }
             }
         }
