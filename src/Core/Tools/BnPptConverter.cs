@@ -49,7 +49,6 @@ namespace SolmeRen.Core.Tools
             //拆分指定转换页码pdf文件
             if (!string.IsNullOrEmpty(option.PageRange) || !option.IsUser)
             {
-                var inputPath = tempFilePath;
                 if (!Directory.Exists(TempFolder))
                 {
                     Directory.CreateDirectory(TempFolder);
@@ -63,24 +62,23 @@ namespace SolmeRen.Core.Tools
                 // The split runs as a registered user without watermark so it is not limited or
                 // marked twice; limits and watermark apply to the final result only.
                 var splitOption = new ConvertOption { InputFile = option.InputFile, OutPath = tempFilePath, IsUser = true, UserInfo = option.UserInfo, PageRange = pageRange, NoWM = true };
-                splitOption.NoWM = true;
                 op.PopMessageEvent += OnPopMessageEvent;
                 op.Convert(splitOption);
-                pdfFile = new Aspose.Pdf.Document(inputPath);
+                pdfFile = new Aspose.Pdf.Document(tempFilePath);
                 option.PageRange = string.Empty;
             }
-            const int pagecount = 30;
+            const int pagesPerBatch = 30;
             Presentation pres;
             var selectedPageNumbers = GetSelectedPageNumbers(option.PageRange, pdfFile.Pages.Count, option.IsUser);
             var topagecount = selectedPageNumbers.Count;
 
             // Batch count rounds up, e.g. 65 pages give 3 batches of 30, 30 and 5.
-            var topptcount = (int)System.Math.Ceiling((double)topagecount / (double)pagecount);
+            var topptcount = (int)System.Math.Ceiling((double)topagecount / pagesPerBatch);
             var sourcePath = TempFolder;
-            string point;
+            string pageFile;
             var tempFileName = string.Format("temp{0:N}_", System.Guid.NewGuid());
             // Step is based on the batch size of 30, not on the batch count.
-            var step1 = GetStepPercentage(pagecount, 0.5);
+            var step1 = GetStepPercentage(pagesPerBatch, 0.5);
             for (int i = 1; i <= topptcount; i++)
             {
 
@@ -98,18 +96,18 @@ namespace SolmeRen.Core.Tools
                     ((MasterSlide)master).Shapes.Clear();
                 }
                 tmpPresentation.Dispose();
-                var toIndex = (i - 1) * pagecount;
-                var lastIndex = (i * pagecount) > topagecount ? topagecount : i * pagecount;
-                for (int pageindex = toIndex; pageindex < lastIndex; pageindex++)
+                var fromIndex = (i - 1) * pagesPerBatch;
+                var lastIndex = (i * pagesPerBatch) > topagecount ? topagecount : i * pagesPerBatch;
+                for (int pageindex = fromIndex; pageindex < lastIndex; pageindex++)
                 {
-                    point = Path.Combine(sourcePath, string.Format("{0}p{1}.pptx", tempFileName, pageindex));
+                    pageFile = Path.Combine(sourcePath, string.Format("{0}p{1}.pptx", tempFileName, pageindex));
 
                     try
                     {
                         // Each page is saved to its own PPTX so a failing page is replaced by a
                         // blank one instead of aborting the batch.
                         var tempPdf = new Aspose.Pdf.Document { Pages = { pdfFile.Pages[selectedPageNumbers[pageindex]] } };
-                        tempPdf.Save(point, Aspose.Pdf.SaveFormat.Pptx);
+                        tempPdf.Save(pageFile, Aspose.Pdf.SaveFormat.Pptx);
                         tempPdf.FreeMemory();
                         tempPdf.Dispose();
                     }
@@ -117,14 +115,14 @@ namespace SolmeRen.Core.Tools
                     {
                         var ex = new Aspose.Pdf.Document();
                         ex.Pages.Add();
-                        ex.Save(point, Aspose.Pdf.SaveFormat.Pptx);
+                        ex.Save(pageFile, Aspose.Pdf.SaveFormat.Pptx);
                         ex.FreeMemory();
                         ex.Dispose();
                     }
                 }
                 //分页处理
-                var sbs = new StringBuilder();
-                var sbop = new StringBuilder();
+                var failedIndexes = new StringBuilder();
+                var loadedIndexes = new StringBuilder();
                 pres = new Presentation();
                 if (pres.Slides.Count > 0)
                 {
@@ -134,7 +132,7 @@ namespace SolmeRen.Core.Tools
                 {
                     ((MasterSlide)master).Shapes.Clear();
                 }
-                for (int u = toIndex; u < lastIndex; u++)
+                for (int u = fromIndex; u < lastIndex; u++)
                 {
                     var p = Path.Combine(sourcePath, string.Format("{0}p{1}.pptx", tempFileName, u));
                     Presentation source = null;
@@ -155,13 +153,13 @@ namespace SolmeRen.Core.Tools
                             }
                             source.Dispose();
                         }
-                        sbop.Append(u.ToString() + ",");
+                        loadedIndexes.Append(u.ToString() + ",");
                     }
                     catch
                     {
                         // Indexes that fail to load are recorded so blank slides can be inserted
                         // in their place.
-                        sbs.Append(u.ToString() + ",");
+                        failedIndexes.Append(u.ToString() + ",");
                     }
                     finally
                     {
@@ -174,25 +172,23 @@ namespace SolmeRen.Core.Tools
                 //去除不能转换的页面
                 string[] lstRmPage = null;
                 string[] lstRmPageOp = null;
-                if (sbs.Length > 0)
+                if (failedIndexes.Length > 0)
                 {
 
-                    lstRmPage = sbs.Remove(sbs.Length - 1, 1).ToString().Split(',');
+                    lstRmPage = failedIndexes.Remove(failedIndexes.Length - 1, 1).ToString().Split(',');
                 }
-                if (sbop.Length > 0)
+                if (loadedIndexes.Length > 0)
                 {
-                    lstRmPageOp = sbop.Remove(sbop.Length - 1, 1).ToString().Split(',');
+                    lstRmPageOp = loadedIndexes.Remove(loadedIndexes.Length - 1, 1).ToString().Split(',');
                 }
                 //根据页码顺序做空白页替补
                 if (lstRmPage != null && lstRmPageOp != null)
                 {
-                    string[] numberStrArray = lstRmPage;
-                    int[] lstRmPage1 = numberStrArray.Select(int.Parse).ToArray();
-                    foreach (var resultItem in lstRmPage1)
+                    foreach (var resultItem in lstRmPage.Select(int.Parse))
                     {
                         // Insert position is the index within its batch, e.g. page 34 goes to slot
                         // 4 of batch 2.
-                        pres.Slides.InsertEmptySlide(resultItem % pagecount, pres.LayoutSlides[0]);
+                        pres.Slides.InsertEmptySlide(resultItem % pagesPerBatch, pres.LayoutSlides[0]);
                     }
                 }
                 pres.Save(Path.Combine(sourcePath, string.Format("{0}{1}.pptx", tempFileName, i)), Aspose.Slides.Export.SaveFormat.Pptx);
@@ -216,8 +212,8 @@ namespace SolmeRen.Core.Tools
             // it in order.
             for (int i = 1; i <= topptcount; i++)
             {
-                var point1 = Path.Combine(sourcePath, string.Format("{0}{1}.pptx", tempFileName, i));
-                var fs = new FileStream(point1, FileMode.Open, FileAccess.Read);
+                var batchFile = Path.Combine(sourcePath, string.Format("{0}{1}.pptx", tempFileName, i));
+                var fs = new FileStream(batchFile, FileMode.Open, FileAccess.Read);
                 var p = new Presentation(fs);
                 if (i == 1)
                 {
@@ -238,9 +234,9 @@ namespace SolmeRen.Core.Tools
                 fs.Close();
                 fs.Dispose();
                 //删除临时元素
-                if (File.Exists(point1))
+                if (File.Exists(batchFile))
                 {
-                    File.Delete(point1);
+                    File.Delete(batchFile);
                 }
                 //进度条
                 AddStep(step);
