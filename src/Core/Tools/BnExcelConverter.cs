@@ -123,11 +123,11 @@ namespace SolmeRen.Core.Tools
                         {
                             for (int j = 0; j < currentTempWorkbook.Worksheets.Count; j++)
                             {
-                                var sheetIndex = currentTempWorkbook.Worksheets[j].Name;
-                                fileWorkbook.Worksheets.Add(sheetIndex);
-                                fileWorkbook.Worksheets[sheetIndex].Copy(currentTempWorkbook.Worksheets[j]);
+                                var sheetName = currentTempWorkbook.Worksheets[j].Name;
+                                fileWorkbook.Worksheets.Add(sheetName);
+                                fileWorkbook.Worksheets[sheetName].Copy(currentTempWorkbook.Worksheets[j]);
                                 if (!option.IsUser && !BnConfig._noWMFlag)
-                                    ExcelWatermark.InsertWatermarkToSheet(fileWorkbook.Worksheets[sheetIndex], bnWaterMark.TrialText);
+                                    ExcelWatermark.InsertWatermarkToSheet(fileWorkbook.Worksheets[sheetName], bnWaterMark.TrialText);
                             }
                         }
                     }
@@ -224,11 +224,11 @@ namespace SolmeRen.Core.Tools
 
                 for (int j = 0; j < currentTempWorkbook.Worksheets.Count; j++)
                 {
-                    var sheetIndex = currentTempWorkbook.Worksheets[j].Name;
-                    fileWorkbook.Worksheets.Add(sheetIndex);
-                    fileWorkbook.Worksheets[sheetIndex].Copy(currentTempWorkbook.Worksheets[j]);
+                    var sheetName = currentTempWorkbook.Worksheets[j].Name;
+                    fileWorkbook.Worksheets.Add(sheetName);
+                    fileWorkbook.Worksheets[sheetName].Copy(currentTempWorkbook.Worksheets[j]);
                     if(!option.IsUser && !BnConfig._noWMFlag)
-                        ExcelWatermark.InsertWatermarkToSheet(fileWorkbook.Worksheets[sheetIndex], bnWaterMark.TrialText);
+                        ExcelWatermark.InsertWatermarkToSheet(fileWorkbook.Worksheets[sheetName], bnWaterMark.TrialText);
                 }
                 
                 mystream.Close();

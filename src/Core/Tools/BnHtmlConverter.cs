@@ -14,7 +14,6 @@ namespace SolmeRen.Core.Tools
         protected override void ConvertFromPdf(Aspose.Pdf.Document pdfFile, ConvertOption option)
         {
             base.ConvertFromPdf(pdfFile, option);
-            int count = pdfFile.Pages.Count;
             var list = GetUnSelectedPageNumbers(option.PageRange, pdfFile.Pages.Count, option.IsUser);
             if (list.Count > 0)
             {

@@ -5,7 +5,6 @@ using Aspose.Pdf.Devices;
 using Aspose.Slides;
 using Aspose.Words;
 using SolmeRen.Core.Entity;
-using BnImage = System.Drawing.Image;
 
 namespace SolmeRen.Core.Tools
 {
@@ -66,8 +65,7 @@ namespace SolmeRen.Core.Tools
 			}
 			var outPathExt = Path.GetExtension(option.OutPath);
 			var outPath = "";
-			var dirNmae = Path.GetDirectoryName(option.OutPath);
-			MakeSureDir(dirNmae);
+			MakeSureDir(Path.GetDirectoryName(option.OutPath));
 			// Page rendering shares 90% of the progress bar evenly; each page adds one step.
 			var step = GetStepPercentage(_pageRanges.Count, 0.9);
 			for (int i = 0; i < _pageRanges.Count; i++)
@@ -98,7 +96,7 @@ namespace SolmeRen.Core.Tools
 				// conversion still succeeds.
 				if (option.ImageMode == (int)EnumImageMode.TIFF)
 				{
-					using (BnImage image = new System.Drawing.Bitmap(outPath))
+					using (var image = new System.Drawing.Bitmap(outPath))
 					{
 						string tifPath = "";
 						if (i != 0)

@@ -112,18 +112,18 @@ namespace SolmeRen.Core.Tools
         {
             base.ConvertFromExcel(excelFile, option);
             if (excelFile == null) return;
-            var sheetsCount = 0;
-            var slidecount = excelFile.Worksheets.Count;
+            var rowCount = 0;
+            var sheetCount = excelFile.Worksheets.Count;
             var _pageRanges = new List<int>();
             if (!string.IsNullOrEmpty(option.PageRange))
             {
-                _pageRanges = GetSelectedPageNumbers(option.PageRange, slidecount, option.IsUser);
+                _pageRanges = GetSelectedPageNumbers(option.PageRange, sheetCount, option.IsUser);
             }
 
             if (_pageRanges == null || _pageRanges.Count < 1)
             {
                 _pageRanges = new List<int>();
-                for (int n = 1; n <= slidecount; n++)
+                for (int n = 1; n <= sheetCount; n++)
                 {
                     _pageRanges.Add(n);
                 }
@@ -136,12 +136,12 @@ namespace SolmeRen.Core.Tools
             };
             // All sheets are made visible first and their row counts summed to decide the page
             // layout below.
-            for (int i = 0; i < slidecount; i++)
+            for (int i = 0; i < sheetCount; i++)
             {
                 excelFile.Worksheets[i].IsVisible = true;
                 try
                 {
-                    sheetsCount += excelFile.Worksheets[i].Cells.Rows.Count;
+                    rowCount += excelFile.Worksheets[i].Cells.Rows.Count;
                 }
                 catch { }
             }
@@ -164,7 +164,7 @@ namespace SolmeRen.Core.Tools
             var step = GetStepPercentage(_pageRanges.Count, 0.9);
             // Above 500 rows in total, sheets are allowed to span several pages instead of one
             // page per sheet.
-            if (sheetsCount > 500)
+            if (rowCount > 500)
             {
                 save.OnePagePerSheet = false;
 
