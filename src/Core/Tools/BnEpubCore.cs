@@ -13,27 +13,27 @@ namespace SolmeRen.Core.Tools
 	{
         public OPF EpubInfo { get; set; }
         private string tmpfolder = @"D:\projs\EPub\tmp"; //默认的临时目录
-		private string _pluginfoler = @"D:\tools\wkhtmltox";//转换插件的目录
+		private string _pluginFolder = @"D:\tools\wkhtmltox";//转换插件的目录
 		private string _epubfile = "";
 		public string fileName ;
 		public string randomFolder;
 		public string unZipFolder {get{return Path.Combine(randomFolder,fileName);}}
 		public string pdfFolder { get { return Path.Combine(randomFolder, "bnpdf"); } }
 
-        public BnEpubCore(string epubfile,string tmpfodler="",string pluginfoler="")
+        public BnEpubCore(string epubfile,string tempFolder="",string pluginFolder="")
 		{
 			_epubfile = epubfile;
-			if (!string.IsNullOrEmpty(tmpfodler))
-				tmpfolder = tmpfodler;
-			if (!string.IsNullOrEmpty(pluginfoler))
-				_pluginfoler = pluginfoler;
+			if (!string.IsNullOrEmpty(tempFolder))
+				tmpfolder = tempFolder;
+			if (!string.IsNullOrEmpty(pluginFolder))
+				_pluginFolder = pluginFolder;
 			fileName = Path.GetFileNameWithoutExtension(_epubfile);
 			randomFolder = Path.Combine(tmpfolder,System.Guid.NewGuid().ToString() );
 			init();
 		}
         public List<string> convert(string outpdf)
         {
-			EpubInfo.ncx.ForEach((x) => {
+			EpubInfo.spine.ForEach((x) => {
 				var file = EpubInfo.Items.Where(y=>y.id==x).Select(y=>y.href).FirstOrDefault();
 				var source = Path.Combine(unZipFolder,file);
 				var output = Path.Combine(pdfFolder, string.Format("{0}.pdf",x));
@@ -60,7 +60,7 @@ namespace SolmeRen.Core.Tools
 			{
 				using (var process = new Process())
 				{
-					var plugin = Path.Combine(_pluginfoler, "wkhtmltopdf.exe");
+					var plugin = Path.Combine(_pluginFolder, "wkhtmltopdf.exe");
 					var arguments = string.Format("--enable-local-file-access \"{0}\" \"{1}\"",source,output );
 
                     process.StartInfo = new ProcessStartInfo(plugin)
@@ -75,10 +75,10 @@ namespace SolmeRen.Core.Tools
 					process.Start();
 					// Standard error is read alongside, so a full error pipe cannot stop the plug-in.
 					var errorRead = process.StandardError.ReadToEndAsync();
-					string terr = process.StandardOutput.ReadToEnd();
-                    string tout = errorRead.Result;
+					string standardOutput = process.StandardOutput.ReadToEnd();
+                    string standardError = errorRead.Result;
                     process.WaitForExit();
-                    string t = string.Format("{0}\n{1}",tout,terr);
+                    string t = string.Format("{0}\n{1}",standardError,standardOutput);
                     if (!string.IsNullOrEmpty(t))
 					{
 						result = t.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Any(x => x.Trim().Equals("Done"));
@@ -123,16 +123,16 @@ namespace SolmeRen.Core.Tools
 
 		OPF LoadOPF()
 		{
-			var opffile = Directory.GetFiles(unZipFolder, "*.opf", SearchOption.AllDirectories);
-			var opff = "";
-			if (opffile != null && opffile.Length > 0)
-				opff = opffile[0];
+			var opfFiles = Directory.GetFiles(unZipFolder, "*.opf", SearchOption.AllDirectories);
+			var opfPath = "";
+			if (opfFiles != null && opfFiles.Length > 0)
+				opfPath = opfFiles[0];
 			OPF o = new OPF();
-			if (!string.IsNullOrEmpty(opff))
+			if (!string.IsNullOrEmpty(opfPath))
 			{
 				XmlDocument doc = new XmlDocument();
 				doc.XmlResolver = null;
-				doc.Load(opff);
+				doc.Load(opfPath);
 				XmlElement root = doc.DocumentElement;
 				var xnm = new XmlNamespaceManager(doc.NameTable); //获得doc中的Name空间表，以便于对doc中的节点进行查找，必须要这么做！
 				xnm.AddNamespace("ns", root.NamespaceURI); //添加Name空间对应，这里是关键
@@ -140,7 +140,7 @@ namespace SolmeRen.Core.Tools
 				foreach (XmlNode node in nodes)
 				{
 					var item = new OPF_Item();
-					item.href = Path.Combine(Path.GetDirectoryName(opff), getNodeValue(node, "href"));
+					item.href = Path.Combine(Path.GetDirectoryName(opfPath), getNodeValue(node, "href"));
 					item.id = getNodeValue(node, "id");
 					item.mediaType = getNodeValue(node, "media-type");
 					o.Items.Add(item);
@@ -151,7 +151,7 @@ namespace SolmeRen.Core.Tools
 				{
 					var attrib = getNodeValue(node, "idref");
 					if (!string.IsNullOrEmpty(attrib))
-						o.ncx.Add(attrib);
+						o.spine.Add(attrib);
 				}
 			}
 
@@ -194,11 +194,11 @@ namespace SolmeRen.Core.Tools
 					{
 						continue;
 					}
-					string directorName = Path.GetDirectoryName(theEntry.Name);
+					string directoryName = Path.GetDirectoryName(theEntry.Name);
 					string fileName = Path.GetFileName(theEntry.Name);
-					if (!string.IsNullOrEmpty(directorName))
+					if (!string.IsNullOrEmpty(directoryName))
 					{
-						Directory.CreateDirectory(targetDirPath + directorName);
+						Directory.CreateDirectory(targetDirPath + directoryName);
 					}
 					if (fileName != string.Empty)
 					{
@@ -235,12 +235,12 @@ namespace SolmeRen.Core.Tools
 			public OPF()
 			{
 				Items = new List<OPF_Item>();
-				ncx = new List<string>();
+				spine = new List<string>();
 				outPdfs = new List<string>();
 			}
             public List<OPF_Item> Items { get; set; }
-            public List<string> ncx { get; set; }
-            public int PageCount { get { return ncx.Count; } }
+            public List<string> spine { get; set; }
+            public int PageCount { get { return spine.Count; } }
             public List<string> outPdfs { get; set; }
 
         }
