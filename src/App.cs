@@ -64,18 +64,18 @@ namespace SolmeRen
 		private static void SetCultureInfo()
 		{
 			//设置Company格式下货币显示形式
-			CultureInfo zh_CN = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-			zh_CN.NumberFormat.CurrencySymbol = "$";
+			CultureInfo culture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+			culture.NumberFormat.CurrencySymbol = "$";
 			// A new DateTimeFormatInfo carries invariant date formats.
-			zh_CN.DateTimeFormat = new DateTimeFormatInfo();
+			culture.DateTimeFormat = new DateTimeFormatInfo();
 			// This changes only the current thread, not the licensing task's thread.
-			Thread.CurrentThread.CurrentCulture = zh_CN;
+			Thread.CurrentThread.CurrentCulture = culture;
 
 			//设置UI界面下货币显示形式
-			CultureInfo zh_US = (CultureInfo)Thread.CurrentThread.CurrentUICulture.Clone();
-			zh_US.NumberFormat.CurrencySymbol = "$";
-			zh_US.DateTimeFormat = new DateTimeFormatInfo();
-			Thread.CurrentThread.CurrentUICulture = zh_US;
+			CultureInfo uiCulture = (CultureInfo)Thread.CurrentThread.CurrentUICulture.Clone();
+			uiCulture.NumberFormat.CurrencySymbol = "$";
+			uiCulture.DateTimeFormat = new DateTimeFormatInfo();
+			Thread.CurrentThread.CurrentUICulture = uiCulture;
 		}
 	}
 }

@@ -113,7 +113,7 @@ namespace SolmeRen.Core
                     return ret;
                 }
                 // A matching Creator marks the file scanned whatever the content count.
-                if (BnConfig._scanners.Split(',').Any(patten => Regex.IsMatch(pdf.Info.Creator, patten, RegexOptions.IgnoreCase)))
+                if (BnConfig._scanners.Split(',').Any(pattern => Regex.IsMatch(pdf.Info.Creator, pattern, RegexOptions.IgnoreCase)))
                 {
                     return true;
                 }
@@ -183,12 +183,11 @@ namespace SolmeRen.Core
         {
             try
             {
-                double flen = 0;
                 var fi = new FileInfo(fname);
 
                 // Bytes to MiB: 1572864 bytes gives 1.5, shown as "1.5M". The decimal separator
                 // follows the current culture.
-                flen = fi.Length / 1024.0 / 1024.0;
+                var flen = fi.Length / 1024.0 / 1024.0;
 
                 return string.Format("{0:F1}M", flen);
             }

@@ -134,10 +134,10 @@ namespace SolmeRen.Core
         // A positive integer in the app config overrides the server's maxThread. Anything else
         // keeps the server value.
         var m = ConfigurationManager.AppSettings["maxThread"];
-        int tmpInt = 0;
-        if (int.TryParse(m, out tmpInt) && tmpInt > 0)
+        int configMaxThread = 0;
+        if (int.TryParse(m, out configMaxThread) && configMaxThread > 0)
         {
-            _maxThread = tmpInt;
+            _maxThread = configMaxThread;
         }
         // This setting can only be switched on here; a false from the server keeps the current
         // value.

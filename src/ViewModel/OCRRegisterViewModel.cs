@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace SolmeRen.ViewModel
 {
 	public class OCRRegisterViewModel
@@ -7,12 +5,6 @@ namespace SolmeRen.ViewModel
 		/// <summary>
 		/// Virtual so a derived type can override both accessors.
 		/// </summary>
-		public virtual string RechargeCode
-		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			get;
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			set;
-		}
+		public virtual string RechargeCode { get; set; }
 	}
 }

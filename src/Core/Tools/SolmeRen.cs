@@ -181,12 +181,12 @@ namespace SolmeRen.Core.Tools
                         {
                             var fileZipEntry = new ZipEntry(Path.GetFileName(file)) { DateTime = DateTime.Now };
                             zipStream.PutNextEntry(fileZipEntry);
-                            byte[] bffer = new byte[0x800];
+                            byte[] buffer = new byte[0x800];
                             int rsize = 0;
                             do
                             {
-                                rsize = fsIn.Read(bffer, 0, bffer.Length);
-                                zipStream.Write(bffer, 0, rsize);
+                                rsize = fsIn.Read(buffer, 0, buffer.Length);
+                                zipStream.Write(buffer, 0, rsize);
                             } while (rsize > 0);
                         }
                     }
