@@ -128,7 +128,7 @@ namespace SolmeRen.Core.Tools
 		#endregion
 
 
-		#region PDF转图片格式
+		#region Excel转图片格式
 		/// <summary>
 		/// Spreadsheets, slides and documents go through an intermediate PDF and then the PDF path
 		/// above.
@@ -142,7 +142,7 @@ namespace SolmeRen.Core.Tools
 		#endregion
 
 
-		#region  PDF转图片格式
+		#region  PPT转图片格式
 		protected override void ConvertFromPpt(Presentation pptFile, ConvertOption option)
 		{
 			base.ConvertFromPpt(pptFile, option);
@@ -152,7 +152,7 @@ namespace SolmeRen.Core.Tools
 		#endregion
 
 
-		#region  PDF转图片格式
+		#region  Word转图片格式
 		protected override void ConvertFromWord(Document wordFile, ConvertOption option)
 		{
 			base.ConvertFromWord(wordFile, option);

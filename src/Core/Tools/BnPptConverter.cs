@@ -17,7 +17,7 @@ namespace SolmeRen.Core.Tools
     /// </summary>
     internal sealed class BnPptConverter : BnByPdf
     {
-        #region PPT转换为PDF格式
+        #region Excel转PPT格式
         protected override void ConvertFromExcel(Workbook excelFile, ConvertOption option)
         {
             base.ConvertFromExcel(excelFile, option);
@@ -26,7 +26,7 @@ namespace SolmeRen.Core.Tools
 
         #endregion
 
-        #region PPT转换为PDF格式
+        #region Word转PPT格式
         protected override void ConvertFromWord(Aspose.Words.Document wordFile, ConvertOption option)
         {
             base.ConvertFromWord(wordFile, option);
