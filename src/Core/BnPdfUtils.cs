@@ -44,8 +44,8 @@ namespace SolmeRen.Core
                 if (o.InputFiles != null && o.InputFiles.Count != 0)
                 {
                     var document = new Document();
-                    double step = 20.0;
-                    double stepOffset = 70.0 / o.InputFiles.Count;
+                    double progress = 20.0;
+                    double step = 70.0 / o.InputFiles.Count;
                     foreach (var mergeFile in o.InputFiles)
                     {
                         try
@@ -60,8 +60,8 @@ namespace SolmeRen.Core
                         }
                         finally
                         {
-                            step += stepOffset;
-                            OnProcessUpdatedEvent((int)step, null, false);
+                            progress += step;
+                            OnProcessUpdatedEvent((int)progress, null, false);
                         }
                     }
                     if (document.Pages.Count > 0)
