@@ -113,7 +113,7 @@ namespace SolmeRen.Core.Tools
             using (Workbook fileWorkbook = new Workbook())
             {
                 fileWorkbook.Worksheets.Clear();
-                var eachtaskStep1 = this.GetStepPercentage(totalTaskNum, 0.9);
+                var mergeStep = this.GetStepPercentage(totalTaskNum, 0.9);
                 for (int i = 1; i <= totalTaskNum; i++)
                 {
                     var currentTempSaveFilePath = Path.Combine(TempFolder, string.Format("{0}{1}.xls", tempExcelFileNamePrefix, i));
@@ -133,7 +133,7 @@ namespace SolmeRen.Core.Tools
                     }
                     if (File.Exists(currentTempSaveFilePath))
                         File.Delete(currentTempSaveFilePath);
-                    AddStep(eachtaskStep1);
+                    AddStep(mergeStep);
                 }
                 fileWorkbook.Save(option.OutPath);
             }
@@ -215,7 +215,7 @@ namespace SolmeRen.Core.Tools
 
             Workbook fileWorkbook = new Workbook();
             fileWorkbook.Worksheets.Clear();
-            var eachtaskStep1 = this.GetStepPercentage(totalTaskNum, 0.9);
+            var mergeStep = this.GetStepPercentage(totalTaskNum, 0.9);
             for (int i = 1; i <= totalTaskNum; i++)
             {
                 var currentTempSaveFilePath = Path.Combine(TempFolder, string.Format("{0}{1}.xls", tempExcelFileNamePrefix,i));
@@ -237,7 +237,7 @@ namespace SolmeRen.Core.Tools
 
                 if (File.Exists(currentTempSaveFilePath))
                     File.Delete(currentTempSaveFilePath);
-                AddStep(eachtaskStep1);
+                AddStep(mergeStep);
 
             }
             fileWorkbook.Save(option.OutPath);

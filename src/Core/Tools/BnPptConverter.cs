@@ -78,7 +78,7 @@ namespace SolmeRen.Core.Tools
             string pageFile;
             var tempFileName = string.Format("temp{0:N}_", System.Guid.NewGuid());
             // Step is based on the batch size of 30, not on the batch count.
-            var step1 = GetStepPercentage(pagesPerBatch, 0.5);
+            var batchStep = GetStepPercentage(pagesPerBatch, 0.5);
             for (int i = 1; i <= topptcount; i++)
             {
 
@@ -194,7 +194,7 @@ namespace SolmeRen.Core.Tools
                 pres.Save(Path.Combine(sourcePath, string.Format("{0}{1}.pptx", tempFileName, i)), Aspose.Slides.Export.SaveFormat.Pptx);
                 pres.Dispose();
 
-                AddStep(step1);
+                AddStep(batchStep);
             }
 
             var presout = new Presentation();
